@@ -41,8 +41,13 @@ internal sealed class DaemonProcess : IDisposable
         psi.EnvironmentVariables["HOME"] = Home;
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["OBLENO_PRESENTMON"] = Path.Combine(RepoRoot, "stubs", "PresentMon", "PresentMon");
+        psi.EnvironmentVariables["RMRP_FFMPEG"] = Path.Combine(RepoRoot, "stubs", "ffmpeg", "ffmpeg");
+        psi.EnvironmentVariables["OBLENO_REC_ENCODER"] = "libx264";
+        psi.EnvironmentVariables["OBLENO_REC_WORK"] = Path.Combine(Home, "work");
         if (string.IsNullOrEmpty(psi.EnvironmentVariables["DISPLAY"])) psi.EnvironmentVariables["DISPLAY"] = ":99";
-        if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+        if (env != null)
+            foreach (var kv in env)
+                if (kv.Value == null) psi.EnvironmentVariables.Remove(kv.Key); else psi.EnvironmentVariables[kv.Key] = kv.Value;
         _proc = Process.Start(psi);
         _proc.OutputDataReceived += (s, e) =>
         {

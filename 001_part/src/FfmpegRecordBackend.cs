@@ -8,7 +8,7 @@ using System.Threading;
 /// <summary>
 /// 录屏后端 A：ffmpeg ddagrab/gdigrab + segment ring buffer
 /// </summary>
-internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
+internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
 {
     /// <summary>
     /// Serializes buffer, recording, replay and status work against the ring-trim thread, which
@@ -22,8 +22,8 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
     private RecordConfig _cfg = new RecordConfig();
     private Process _bufferProc;
     private Process _recordProc;
-    private WasapiLoopbackPipe _bufferAudio;
-    private WasapiLoopbackPipe _recordAudio;
+    private AudioBundle _bufferAudio;
+    private AudioBundle _recordAudio;
     private string _recordPath;
     private DateTime _bufferStartedUtc;
     private DateTime _recordStartedUtc;
@@ -164,24 +164,7 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
             if (_cfg.Fps <= 0) _cfg.Fps = 30;
             if (_cfg.BitrateKbps <= 0) _cfg.BitrateKbps = 8000;
         }
-        _encoder = PickVideoEncoder();
-    }
-
-    /// <summary>
-    /// RMRP_REC_ENCODER overrides probing and is passed through as given. Otherwise hardware
-    /// encoders are tried in the order NVENC, AMF, QSV, falling back to libx264.
-    /// </summary>
-    private string PickVideoEncoder()
-    {
-        string env = Environment.GetEnvironmentVariable("RMRP_REC_ENCODER");
-        if (!string.IsNullOrWhiteSpace(env))
-        {
-            return env.Trim();
-        }
-        if (HasEncoder("h264_nvenc")) return "h264_nvenc";
-        if (HasEncoder("h264_amf")) return "h264_amf";
-        if (HasEncoder("h264_qsv")) return "h264_qsv";
-        return "libx264";
+        _encoder = FfmpegEncoderPick.Select(_cfg.VideoCodec, _forceCpu, HasEncoder);
     }
 
     /// <summary>
@@ -266,6 +249,7 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
             _gcStop = true;
             StopProc(ref _bufferProc);
             StopAudio(ref _bufferAudio);
+            StopWindowCapture(true);
             _buffering = false;
         }
     }
@@ -308,6 +292,7 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
         {
             StopProc(ref _recordProc);
             StopAudio(ref _recordAudio);
+            StopWindowCapture(false);
             _recording = false;
             string p = _recordPath;
             _recordPath = null;
@@ -427,44 +412,6 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
         _bufferStartedUtc = DateTime.UtcNow;
     }
 
-    /// <summary>
-    /// Returns null when audio is disabled or WASAPI fails. ResolveAudioInput then tries other
-    /// sources. The pipe name includes the PID and tag so the buffer and recording pipes stay
-    /// distinct.
-    /// </summary>
-    private WasapiLoopbackPipe StartAudioPipe(string tag)
-    {
-        if (!_cfg.CaptureAudio)
-        {
-            return null;
-        }
-        try
-        {
-            WasapiLoopbackPipe pipe = new WasapiLoopbackPipe("rmrp_" + tag + "_" + Process.GetCurrentProcess().Id);
-            if (!pipe.Start())
-            {
-                Console.Error.WriteLine("[ffmpeg] wasapi unavailable: " + (pipe.LastError ?? "unknown"));
-                pipe.Dispose();
-                return null;
-            }
-            return pipe;
-        }
-        catch (Exception ex)
-        {
-            Console.Error.WriteLine("[ffmpeg] wasapi start: " + ex.Message);
-            return null;
-        }
-    }
-
-    private static void StopAudio(ref WasapiLoopbackPipe audio)
-    {
-        WasapiLoopbackPipe pipe = audio;
-        audio = null;
-        if (pipe == null) return;
-        try { pipe.Stop(); } catch { }
-        try { pipe.Dispose(); } catch { }
-    }
-
     public RecordStatus GetStatus()
     {
         lock (_lock)
@@ -489,7 +436,7 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
             {
                 secondsRec = Math.Max(0, (DateTime.UtcNow - _recordStartedUtc).TotalSeconds);
             }
-            return new RecordStatus
+            RecordStatus status = new RecordStatus
             {
                 Recording = _recording && _recordProc != null && !_recordProc.HasExited,
                 Buffering = _buffering && _bufferProc != null && !_bufferProc.HasExited,
@@ -498,6 +445,8 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
                 DroppedFrames = _dropped,
                 Encoder = _encoder
             };
+            FillCaptureStatus(status);
+            return status;
         }
     }
 
@@ -505,117 +454,6 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
     {
         StopBuffer();
         StopRecording();
-    }
-
-    /// <summary>
-    /// RMRP_REC_INPUT=gdigrab forces GDI capture; any other value is ignored. ddagrab is probed on
-    /// every call.
-    /// </summary>
-    private string ResolveVideoInput(int fps)
-    {
-        string envInput = Environment.GetEnvironmentVariable("RMRP_REC_INPUT");
-        if (!string.IsNullOrWhiteSpace(envInput))
-        {
-            if (string.Equals(envInput, "gdigrab", StringComparison.OrdinalIgnoreCase))
-            {
-                return "-f gdigrab -framerate " + fps + " -draw_mouse 1 -i desktop";
-            }
-        }
-        if (HasFilter("ddagrab"))
-        {
-            return "-f lavfi -i ddagrab=framerate=" + fps;
-        }
-        return "-f gdigrab -framerate " + fps + " -draw_mouse 1 -i desktop";
-    }
-
-    /// <summary>
-    /// RMRP_REC_NO_AUDIO=1 disables all audio. Otherwise the order is the loopback pipe as raw
-    /// s16le, then ffmpeg's own wasapi device, then a named dshow device from RMRP_REC_DSHOW_AUDIO.
-    /// </summary>
-    private string ResolveAudioInput(WasapiLoopbackPipe pipe)
-    {
-        string envNoAudio = Environment.GetEnvironmentVariable("RMRP_REC_NO_AUDIO");
-        if (string.Equals(envNoAudio, "1", StringComparison.OrdinalIgnoreCase))
-        {
-            return "";
-        }
-        if (pipe != null)
-        {
-            return " -f s16le -ar " + pipe.SampleRate + " -ac " + pipe.Channels + " -i " + Quote(pipe.PipePath);
-        }
-        if (HasDemuxer("wasapi"))
-        {
-            return " -f wasapi -i default";
-        }
-        string dshow = Environment.GetEnvironmentVariable("RMRP_REC_DSHOW_AUDIO");
-        if (!string.IsNullOrWhiteSpace(dshow) && HasDemuxer("dshow"))
-        {
-            return " -f dshow -i audio=" + Quote(dshow.Trim());
-        }
-        return "";
-    }
-
-    private string BuildCaptureArgs(bool segment, string output, WasapiLoopbackPipe audioPipe)
-    {
-        // Floors of 10 fps and 1000 kbps; for example, 0 kbps becomes "1000k".
-        int fps = Math.Max(10, _cfg.Fps);
-        string bitrate = Math.Max(1000, _cfg.BitrateKbps) + "k";
-        string videoInput = ResolveVideoInput(fps);
-        string audioInput = ResolveAudioInput(audioPipe);
-
-        bool d3d11Frames = videoInput.IndexOf("ddagrab", StringComparison.OrdinalIgnoreCase) >= 0;
-        string encoderArgs = VideoEncodeArgs(_encoder, bitrate, d3d11Frames);
-
-        // 无音频管道时勿加 -an（保持与旧版 ddagrab 行为一致）
-        string prefix =
-            "-hide_banner -loglevel error -y " + videoInput + audioInput + " " + encoderArgs;
-        // Maps assume video is input 0 and audio is input 1, which matches the order the inputs
-        // are concatenated above.
-        if (!string.IsNullOrEmpty(audioInput))
-        {
-            prefix += " -map 0:v:0 -map 1:a:0 -c:a aac -b:a 192k -ac 2 ";
-        }
-        else
-        {
-            prefix += " -map 0:v:0 ";
-        }
-
-        if (segment)
-        {
-            // Minimum segment length is 2 s. The ring sizing in GetRingSegments and TrimRing uses
-            // the same floor, so the segment count matches the window.
-            int segSec = Math.Max(2, _cfg.SegmentSeconds);
-            return prefix +
-                   "-f segment -segment_time " + segSec + " -reset_timestamps 1 -strftime 0 " +
-                   Quote(output);
-        }
-        // Fragmented MP4 keeps the file playable even if ffmpeg is killed before it finalizes.
-        return prefix +
-               "-movflags +frag_keyframe+empty_moov+default_base_moof+faststart " + output;
-    }
-
-    /// <summary>
-    /// ddagrab yields D3D11 GPU frames. Every encoder except NVENC gets hwdownload to BGRA first so
-    /// it receives frames in system memory.
-    /// </summary>
-    private static string VideoEncodeArgs(string encoder, string bitrate, bool d3d11Frames)
-    {
-        if (encoder == "h264_nvenc")
-        {
-            return "-c:v h264_nvenc -preset p4 -b:v " + bitrate;
-        }
-        if (encoder == "h264_amf")
-        {
-            string pre = d3d11Frames ? "-vf hwdownload,format=bgra " : "";
-            return pre + "-c:v h264_amf -quality balanced -b:v " + bitrate + " -pix_fmt yuv420p";
-        }
-        if (encoder == "h264_qsv")
-        {
-            string pre = d3d11Frames ? "-vf hwdownload,format=bgra " : "";
-            return pre + "-c:v h264_qsv -b:v " + bitrate + " -pix_fmt yuv420p";
-        }
-        string pre2 = d3d11Frames ? "-vf hwdownload,format=bgra " : "";
-        return pre2 + "-c:v libx264 -preset veryfast -b:v " + bitrate + " -pix_fmt yuv420p";
     }
 
     private bool HasFilter(string name)
@@ -633,31 +471,6 @@ internal sealed class FfmpegRecordBackend : IRecordBackend, IDisposable
             using (Process p = Process.Start(psi))
             {
                 // Both streams are searched here, unlike HasEncoder which reads stdout only.
-                string outText = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit(8000);
-                return outText.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0;
-            }
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    private bool HasDemuxer(string name)
-    {
-        try
-        {
-            ProcessStartInfo psi = new ProcessStartInfo();
-            psi.FileName = _ffmpeg;
-            psi.Arguments = "-hide_banner -devices";
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            psi.RedirectStandardError = true;
-            psi.CreateNoWindow = true;
-            psi.WorkingDirectory = Path.GetDirectoryName(_ffmpeg) ?? _workDir;
-            using (Process p = Process.Start(psi))
-            {
                 string outText = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit(8000);
                 return outText.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0;

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Windows.Media.SpeechRecognition;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 

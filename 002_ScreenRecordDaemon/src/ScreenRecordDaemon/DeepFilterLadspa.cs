@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace ScreenRecordDaemon;
 
 /// <summary>
 /// DeepFilterNet через LADSPA (deep_filter_ladspa.dll).

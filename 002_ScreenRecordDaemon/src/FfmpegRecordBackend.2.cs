@@ -1,0 +1,624 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+/// <summary>
+/// The capture daemon's side of the ffmpeg backend: video input, encoder and encode arguments from
+/// the FfmpegVideoInput, FfmpegEncoderPick and FfmpegEncodeArgs helpers, audio tracks from an
+/// AudioBundle mapped with FfmpegAudioMixPlan, capture health and status, and the audio tools
+/// (source test, file denoise, voice profile) that the daemon runs on worker threads.
+/// </summary>
+internal sealed partial class FfmpegRecordBackend
+{
+    /// <summary>No new bytes for this long while capturing counts as a stall.</summary>
+    private const int StallMs = 5000;
+    private const int AudioRate = 48000;
+
+    private bool _forceCpu;
+    private bool _forceGdi;
+    private WgcWindowCapture _bufferWgc;
+    private WgcWindowCapture _recordWgc;
+    private string _bufferInput = "";
+    private string _recordInput = "";
+    private string _captureFault;
+    private bool _stallReported;
+    private long _lastCaptureBytes = -1;
+    private DateTime _lastWriteUtc = DateTime.MinValue;
+    private DateTime _captureStartedUtc = DateTime.MinValue;
+
+    /// <summary>
+    /// ffmpeg arguments for the buffer ring (segment) or a recording: the configured video source
+    /// first, then one raw PCM input per audio source, the encoder and the track maps.
+    /// </summary>
+    private string BuildCaptureArgs(bool segment, string output, AudioBundle audio)
+    {
+        int fps = Math.Max(10, _cfg.Fps);
+        StopWindowCapture(segment);
+        WgcWindowCapture wgc;
+        FfmpegVideoInput.Spec spec = FfmpegVideoInput.Build(_cfg, fps, _forceGdi, HasFilter, null, out wgc);
+        if (segment) { _bufferWgc = wgc; _bufferInput = spec.Kind; }
+        else { _recordWgc = wgc; _recordInput = spec.Kind; }
+        if (!string.IsNullOrEmpty(spec.Fault))
+        {
+            Console.Error.WriteLine("[ffmpeg] capture source: " + spec.Fault);
+            if (string.IsNullOrEmpty(spec.Args)) _captureFault = spec.Fault;
+        }
+        _stallReported = false;
+        _lastCaptureBytes = -1;
+        _lastWriteUtc = DateTime.MinValue;
+        _captureStartedUtc = DateTime.UtcNow;
+
+        bool d3d11Frames = spec.Kind.IndexOf("ddagrab", StringComparison.OrdinalIgnoreCase) >= 0;
+        string encoderArgs = FfmpegEncodeArgs.Build(_encoder, _cfg, d3d11Frames, spec.CropX, spec.CropY, spec.CropW, spec.CropH);
+        List<AudioSource> sources = audio != null ? audio.Sources : new List<AudioSource>();
+        string audioInputs;
+        string audioMaps = AudioArgs(sources, audio == null || audio.MixOnly, audio != null && audio.MixTrack, out audioInputs);
+
+        string prefix = "-hide_banner -loglevel error -y " + spec.Args + audioInputs + " " + encoderArgs + audioMaps + " ";
+        if (segment)
+        {
+            int segSec = Math.Max(2, _cfg.SegmentSeconds);
+            return prefix +
+                   "-f segment -segment_time " + segSec + " -reset_timestamps 1 -strftime 0 " +
+                   Quote(output);
+        }
+        return prefix +
+               "-movflags +frag_keyframe+empty_moov+default_base_moof+faststart " + output;
+    }
+
+    /// <summary>
+    /// Raw PCM inputs (ffmpeg input 1 onwards) and the maps: the mix alone, or the mix track (when
+    /// wanted) followed by one track per source; video is input 0.
+    /// </summary>
+    internal static string AudioArgs(IList<AudioSource> sources, bool mixOnly, bool mixTrack, out string inputs)
+    {
+        var sbIn = new StringBuilder();
+        if (sources == null || sources.Count == 0)
+        {
+            inputs = "";
+            return " -map 0:v:0";
+        }
+        for (int i = 0; i < sources.Count; i++)
+        {
+            AudioSource s = sources[i];
+            sbIn.Append(" -f s16le -ar " + s.SampleRate + " -ac " + s.Channels + " -thread_queue_size 1024 -i " + Quote(s.PipePath));
+        }
+        inputs = sbIn.ToString();
+
+        var filters = new List<string>();
+        var maps = new StringBuilder(" -map 0:v:0");
+        var titles = new List<string>();
+        if (mixOnly || mixTrack)
+        {
+            List<int> mix = FfmpegAudioMixPlan.MixIndices(sources, !mixOnly);
+            if (mix.Count > 0)
+            {
+                var labels = new StringBuilder();
+                foreach (int i in mix)
+                {
+                    filters.Add("[" + (i + 1) + ":a]" + VolumeFilter(sources[i].Volume) + "[m" + i + "]");
+                    labels.Append("[m" + i + "]");
+                }
+                filters.Add(labels + "amix=inputs=" + mix.Count + ":duration=longest:normalize=0[mix]");
+                maps.Append(" -map [mix]");
+                titles.Add("Микс");
+            }
+        }
+        if (!mixOnly)
+        {
+            for (int i = 0; i < sources.Count; i++)
+            {
+                if (!sources[i].SeparateTrack) continue;
+                filters.Add("[" + (i + 1) + ":a]" + VolumeFilter(sources[i].Volume) + "[a" + i + "]");
+                maps.Append(" -map [a" + i + "]");
+                titles.Add(sources[i].Title ?? "");
+            }
+        }
+        if (titles.Count == 0) return " -map 0:v:0";
+        var sb = new StringBuilder(" -filter_complex " + Quote(string.Join(";", filters.ToArray())));
+        sb.Append(maps);
+        sb.Append(" -c:a aac -b:a 192k -ac 2");
+        for (int k = 0; k < titles.Count; k++)
+            sb.Append(" -metadata:s:a:" + k + " title=" + Quote(titles[k].Replace("\"", "")));
+        return sb.ToString();
+    }
+
+    private static string VolumeFilter(double volume)
+    {
+        return "volume=" + Math.Max(0.0, Math.Min(1.0, volume)).ToString("0.###", CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// The audio sources for one capture: system sound and microphone through WasapiLoopbackPipe,
+    /// the game process and each process track through WasapiProcessLoopbackPipe. A source that
+    /// fails to start is left out; RMRP_REC_NO_AUDIO=1 turns audio off.
+    /// </summary>
+    private AudioBundle StartAudioPipe(string tag)
+    {
+        var bundle = new AudioBundle { MixOnly = _cfg.AudioMixOnly, MixTrack = _cfg.CaptureMixTrack };
+        if (!_cfg.CaptureAudio ||
+            string.Equals(Environment.GetEnvironmentVariable("RMRP_REC_NO_AUDIO"), "1", StringComparison.OrdinalIgnoreCase))
+            return bundle;
+        string id = "rmrp_" + tag + "_" + Process.GetCurrentProcess().Id;
+        if (_cfg.CaptureSystemAudio)
+            AddLoopback(bundle, new WasapiLoopbackPipe(id + "_sys", WasapiPipeMode.Loopback, _cfg.SystemAudioDeviceId, "Система"),
+                false, _cfg.SystemAudioVolume, "off");
+        if (_cfg.CaptureMic)
+            AddLoopback(bundle, new WasapiLoopbackPipe(id + "_mic", WasapiPipeMode.Capture, _cfg.MicDeviceId, "Микрофон", _cfg.MicDenoise),
+                true, _cfg.MicVolume, _cfg.MicDenoise);
+        if (_cfg.CaptureGameProcess)
+            AddProcess(bundle, id + "_game", _cfg.GameProcessId, _cfg.GameProcessExe, _cfg.GameProcessTitle, 1.0);
+        ProcessAudioTrackConfig[] tracks = _cfg.ProcessTracks ?? new ProcessAudioTrackConfig[0];
+        for (int i = 0; i < tracks.Length; i++)
+            if (tracks[i] != null && tracks[i].Enabled)
+                AddProcess(bundle, id + "_p" + i, tracks[i].Pid, tracks[i].Exe, tracks[i].Title, tracks[i].Volume);
+        return bundle;
+    }
+
+    private static void AddLoopback(AudioBundle bundle, WasapiLoopbackPipe pipe, bool mic, double volume, string denoise)
+    {
+        try
+        {
+            if (!pipe.Start())
+            {
+                Console.Error.WriteLine("[ffmpeg] wasapi unavailable (" + pipe.Title + "): " + (pipe.LastError ?? "unknown"));
+                pipe.Dispose();
+                return;
+            }
+            bundle.Sources.Add(new AudioSource
+            {
+                Title = pipe.Title, PipePath = pipe.PipePath, SampleRate = pipe.SampleRate, Channels = pipe.Channels,
+                Lifetime = pipe, IsMic = mic, Volume = volume, DenoiseMode = denoise ?? "off"
+            });
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine("[ffmpeg] wasapi start: " + ex.Message);
+            try { pipe.Dispose(); } catch { }
+        }
+    }
+
+    private static void AddProcess(AudioBundle bundle, string pipeName, int pid, string exe, string title, double volume)
+    {
+        if (pid <= 0) pid = AudioProcessLister.FindPidByExe(exe);
+        if (pid <= 0)
+        {
+            Console.Error.WriteLine("[ffmpeg] process audio: no process for " + (exe ?? ""));
+            return;
+        }
+        var pipe = new WasapiProcessLoopbackPipe(pipeName, pid, title);
+        if (!pipe.Start(2000))
+        {
+            Console.Error.WriteLine("[ffmpeg] process audio unavailable (" + pipe.Title + "): " + (pipe.LastError ?? "unknown"));
+            pipe.Dispose();
+            return;
+        }
+        bundle.Sources.Add(new AudioSource
+        {
+            Title = pipe.Title, PipePath = pipe.PipePath, SampleRate = pipe.SampleRate, Channels = pipe.Channels,
+            Lifetime = pipe, Volume = volume
+        });
+    }
+
+    private static void StopAudio(ref AudioBundle audio)
+    {
+        AudioBundle bundle = audio;
+        audio = null;
+        if (bundle == null) return;
+        foreach (AudioSource s in bundle.Sources)
+        {
+            try { if (s.Lifetime != null) s.Lifetime.Dispose(); } catch { }
+        }
+    }
+
+    private void StopWindowCapture(bool buffer)
+    {
+        WgcWindowCapture wgc = buffer ? _bufferWgc : _recordWgc;
+        if (buffer) _bufferWgc = null; else _recordWgc = null;
+        if (wgc != null)
+        {
+            try { wgc.Dispose(); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// Fills the capture fields of a status (lock held) and raises the capture fault once when a
+    /// wanted ffmpeg died or stopped writing.
+    /// </summary>
+    private void FillCaptureStatus(RecordStatus status)
+    {
+        long buf = _buffering ? RingBytes() : 0;
+        long rec = _recording ? RecordingFileBytes() : 0;
+        long total = buf + rec;
+        DateTime now = DateTime.UtcNow;
+        if (total != _lastCaptureBytes)
+        {
+            if (_lastCaptureBytes >= 0 || total > 0) _lastWriteUtc = now;
+            _lastCaptureBytes = total;
+        }
+        status.BufferBytes = buf;
+        status.RecordingBytes = rec;
+        status.CaptureBytes = total;
+        status.LastWriteAgeMs = _lastWriteUtc == DateTime.MinValue ? -1 : (int)Math.Min(int.MaxValue, (now - _lastWriteUtc).TotalMilliseconds);
+        status.Mode = _buffering && _recording ? "buffer+recording" : _buffering ? "buffer" : _recording ? "recording" : "idle";
+        status.CaptureInput = _buffering && _recording && _bufferInput != _recordInput
+            ? _bufferInput + "+" + _recordInput
+            : _recording ? _recordInput : _buffering ? _bufferInput : "";
+
+        bool wanted = _buffering || _recording;
+        bool died = (_buffering && !status.Buffering) || (_recording && !status.Recording);
+        bool silent = status.LastWriteAgeMs >= StallMs ||
+                      (status.LastWriteAgeMs < 0 && (now - _captureStartedUtc).TotalMilliseconds >= StallMs);
+        status.CaptureHealthy = wanted && !died && !silent;
+        if (wanted && (died || silent) && !_stallReported && _captureStartedUtc != DateTime.MinValue)
+        {
+            _stallReported = true;
+            _captureFault = died ? "ffmpeg завершился — захват остановлен" : "Захват не пишет кадры " + (StallMs / 1000) + " с";
+        }
+        status.CaptureFault = _captureFault;
+    }
+
+    public void ClearCaptureFault()
+    {
+        lock (_lock) { _captureFault = null; }
+    }
+
+    /// <summary>True when each wanted ffmpeg runs and has written within 0.8 s.</summary>
+    public bool QuickCaptureStarted(bool wantBuffer, bool wantRecording)
+    {
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < 800)
+        {
+            lock (_lock)
+            {
+                if (!WantedAlive(wantBuffer, wantRecording)) return false;
+                if ((!wantBuffer || RingBytes() > 0) && (!wantRecording || RecordingFileBytes() > 0)) return true;
+            }
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Waits up to 6 s for each wanted capture to write; a capture whose ffmpeg died is started
+    /// again once with GDI capture and, after a hardware encoder, a software one.
+    /// </summary>
+    public bool EnsureCaptureHealthy(bool wantBuffer, bool wantRecording)
+    {
+        if (!wantBuffer && !wantRecording) return true;
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < 6000)
+        {
+            lock (_lock)
+            {
+                if ((wantBuffer && !_buffering) || (wantRecording && !_recording)) return false;
+                if (!WantedAlive(wantBuffer, wantRecording))
+                {
+                    if (_forceGdi) return false;
+                    RetryWithGdi(wantBuffer, wantRecording);
+                }
+                else if ((!wantBuffer || RingBytes() > 0) && (!wantRecording || RecordingFileBytes() > 0))
+                {
+                    RecordStatus st = GetStatus();
+                    if (st.LastWriteAgeMs >= 0 && st.LastWriteAgeMs < StallMs) return true;
+                }
+            }
+            Thread.Sleep(200);
+        }
+        return false;
+    }
+
+    private bool WantedAlive(bool wantBuffer, bool wantRecording)
+    {
+        return (!wantBuffer || (_bufferProc != null && !_bufferProc.HasExited)) &&
+               (!wantRecording || (_recordProc != null && !_recordProc.HasExited));
+    }
+
+    private void RetryWithGdi(bool wantBuffer, bool wantRecording)
+    {
+        _forceGdi = true;
+        _forceCpu = FfmpegEncoderPick.IsHardware(_encoder);
+        ApplyQualityPreset();
+        Console.Error.WriteLine("[ffmpeg] capture died — retry with gdigrab, encoder " + _encoder);
+        if (wantBuffer && _bufferProc != null && _bufferProc.HasExited)
+        {
+            StopProc(ref _bufferProc);
+            StopAudio(ref _bufferAudio);
+            ClearRing();
+            _bufferAudio = StartAudioPipe("buf");
+            _bufferProc = StartFfmpeg(BuildCaptureArgs(true, Path.Combine(_ringDir, "seg_%05d.ts"), _bufferAudio));
+        }
+        if (wantRecording && _recordProc != null && _recordProc.HasExited && !string.IsNullOrEmpty(_recordPath))
+        {
+            StopProc(ref _recordProc);
+            StopAudio(ref _recordAudio);
+            _recordAudio = StartAudioPipe("rec");
+            _recordProc = StartFfmpeg(BuildCaptureArgs(false, Quote(_recordPath), _recordAudio));
+        }
+    }
+
+    private long RingBytes()
+    {
+        long sum = 0;
+        try
+        {
+            if (!Directory.Exists(_ringDir)) return 0;
+            foreach (string f in Directory.GetFiles(_ringDir, "seg_*.ts"))
+            {
+                try { sum += new FileInfo(f).Length; } catch { }
+            }
+        }
+        catch { }
+        return sum;
+    }
+
+    private long RecordingFileBytes()
+    {
+        try { return !string.IsNullOrEmpty(_recordPath) && File.Exists(_recordPath) ? new FileInfo(_recordPath).Length : 0; }
+        catch { return 0; }
+    }
+
+    // ── Audio tools ──────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Records a few seconds (seconds, 1 to 10, default 3) of system sound or a microphone
+    /// (source system or mic, deviceId) or a process (source process, pid or exe) through the
+    /// pipes that recording uses, to path (WAV), optionally cleaned (denoise: a denoise mode), and
+    /// reports its peak and RMS level.
+    /// </summary>
+    public Dictionary<string, object> TestAudioSource(Dictionary<string, object> cmd)
+    {
+        var reply = ToolReply("audio_test_result", cmd);
+        string source = (CmdStr(cmd, "source") ?? "system").Trim().ToLowerInvariant();
+        double seconds = 3;
+        try { if (cmd.ContainsKey("seconds") && cmd["seconds"] != null) seconds = Convert.ToDouble(cmd["seconds"]); } catch { }
+        seconds = Math.Max(1, Math.Min(10, seconds));
+        string path = CmdStr(cmd, "path");
+        if (string.IsNullOrWhiteSpace(path)) path = Path.Combine(_workDir, "audio-test-" + DateTime.UtcNow.Ticks + ".wav");
+
+        IDisposable lifetime = null;
+        string pipePath;
+        int rate, channels;
+        string pipeName = "rmrp_test_" + Process.GetCurrentProcess().Id + "_" + Environment.TickCount;
+        try
+        {
+            if (source == "process")
+            {
+                int pid = 0;
+                try { if (cmd.ContainsKey("pid") && cmd["pid"] != null) pid = Convert.ToInt32(cmd["pid"]); } catch { }
+                if (pid <= 0) pid = AudioProcessLister.FindPidByExe(CmdStr(cmd, "exe"));
+                if (pid <= 0) return Fail(reply, "process-not-found");
+                var pp = new WasapiProcessLoopbackPipe(pipeName, pid, CmdStr(cmd, "exe"));
+                lifetime = pp;
+                if (!pp.Start(2000)) return Fail(reply, "source-failed: " + (pp.LastError ?? "unknown"));
+                pipePath = pp.PipePath; rate = pp.SampleRate; channels = pp.Channels;
+            }
+            else
+            {
+                bool mic = source == "mic" || source == "microphone";
+                var lp = new WasapiLoopbackPipe(pipeName, mic ? WasapiPipeMode.Capture : WasapiPipeMode.Loopback,
+                    CmdStr(cmd, "deviceId"), null, mic ? CmdStr(cmd, "micDenoise") : null);
+                lifetime = lp;
+                if (!lp.Start()) return Fail(reply, "source-failed: " + (lp.LastError ?? "unknown"));
+                pipePath = lp.PipePath; rate = lp.SampleRate; channels = lp.Channels;
+            }
+
+            string dir = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            string args = "-hide_banner -loglevel error -y -f s16le -ar " + rate + " -ac " + channels + " -i " + Quote(pipePath) +
+                          " -t " + seconds.ToString(CultureInfo.InvariantCulture) + " " + Quote(path);
+            if (!RunFfmpeg(args, (int)(seconds * 1000) + 15000) || !File.Exists(path)) return Fail(reply, "record-failed");
+        }
+        finally
+        {
+            try { if (lifetime != null) lifetime.Dispose(); } catch { }
+        }
+
+        reply["path"] = path;
+        string mode = CmdStr(cmd, "denoise");
+        if (!string.IsNullOrWhiteSpace(mode) && mode != "off")
+        {
+            var dn = new Dictionary<string, object>(cmd);
+            dn["mode"] = mode;
+            dn["path"] = path;
+            dn["outPath"] = Path.ChangeExtension(path, ".denoised.wav");
+            var cleaned = DenoiseAudioFile(dn);
+            if (Equals(cleaned["ok"], true)) reply["denoisedPath"] = cleaned["path"];
+            else reply["denoiseReason"] = cleaned["reason"];
+        }
+        float[] pcm = DecodeMono(path);
+        if (pcm == null) return Fail(reply, "decode-failed");
+        double peak, rmsDb;
+        Level(pcm, out peak, out rmsDb);
+        reply["ok"] = true;
+        reply["seconds"] = pcm.Length / (double)AudioRate;
+        reply["peak"] = peak;
+        reply["rmsDb"] = rmsDb;
+        return reply;
+    }
+
+    /// <summary>
+    /// Cleans the file at path into outPath (default: beside it, .denoised.wav) as 48 kHz mono:
+    /// mode voice isolates the voice of the profile at profilePath; mode deepfilter runs
+    /// DeepFilterNet (after a milder profile pass when a profile is given) where its library is
+    /// present; mode ffmpeg, and deepfilter without the library, use ffmpeg's afftdn and agate.
+    /// The sliders (noise, voice, clicks) or strength tune each.
+    /// </summary>
+    public Dictionary<string, object> DenoiseAudioFile(Dictionary<string, object> cmd)
+    {
+        var reply = ToolReply("denoise_file_result", cmd);
+        string input = CmdStr(cmd, "path");
+        if (string.IsNullOrWhiteSpace(input) || !File.Exists(input)) return Fail(reply, "input-missing");
+        string output = CmdStr(cmd, "outPath");
+        if (string.IsNullOrWhiteSpace(output))
+            output = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(input)) ?? _workDir,
+                Path.GetFileNameWithoutExtension(input) + ".denoised.wav");
+        string outDir = Path.GetDirectoryName(output);
+        if (!string.IsNullOrEmpty(outDir)) Directory.CreateDirectory(outDir);
+
+        DenoiseTune tune = DenoiseTune.FromCmd(cmd, CmdStr(cmd, "strength"));
+        VoiceProfileIsolator.Profile profile = VoiceProfileIsolator.Load(CmdStr(cmd, "profilePath"));
+        using (var df = new DeepFilterLadspa())
+        {
+            bool dfReady = false;
+            try { dfReady = df.TryInit(); }
+            catch (Exception ex) { Console.Error.WriteLine("[denoise] DeepFilter: " + ex.Message); }
+            string mode = SelectDenoiseMode(CmdStr(cmd, "mode"), dfReady);
+            reply["mode"] = mode;
+            Console.Error.WriteLine("[denoise] " + input + " mode=" + mode);
+
+            if (mode == "ffmpeg")
+            {
+                string af = string.Format(CultureInfo.InvariantCulture,
+                    "afftdn=nr={0:0.##}:nf={1:0.##},agate=threshold={2:0.#####}:ratio={3:0.##}",
+                    tune.AfftdnNr, tune.AfftdnNf, tune.AgateThresh, tune.AgateRatio);
+                if (!RunFfmpeg("-hide_banner -loglevel error -y -i " + Quote(input) + " -ac 1 -ar " + AudioRate +
+                               " -af " + af + " " + Quote(output), 300000))
+                    return Fail(reply, "denoise-failed");
+            }
+            else
+            {
+                if (mode == "voice" && profile == null) return Fail(reply, "no-profile");
+                float[] pcm = DecodeMono(input);
+                if (pcm == null) return Fail(reply, "decode-failed");
+                var cleaned = new float[pcm.Length];
+                if (mode == "voice")
+                {
+                    VoiceProfileIsolator.Process(pcm, pcm.Length, cleaned, cleaned.Length, profile, tune);
+                }
+                else
+                {
+                    float[] src = pcm;
+                    if (profile != null)
+                    {
+                        src = new float[pcm.Length];
+                        VoiceProfileIsolator.Process(pcm, pcm.Length, src, src.Length, profile, tune.ForSpectralBeforeFullDf());
+                    }
+                    df.ApplyTune(tune);
+                    df.ProcessOffline(src, src.Length, cleaned, cleaned.Length);
+                }
+                if (!EncodeMono(cleaned, output)) return Fail(reply, "encode-failed");
+            }
+        }
+        reply["ok"] = true;
+        reply["path"] = output;
+        return reply;
+    }
+
+    /// <summary>
+    /// voice (isolate, profile) and ffmpeg (spectral, afftdn) as asked; anything else means
+    /// DeepFilterNet, which becomes ffmpeg when its library is missing.
+    /// </summary>
+    internal static string SelectDenoiseMode(string requested, bool deepFilterAvailable)
+    {
+        string m = (requested ?? "").Trim().ToLowerInvariant();
+        if (m == "voice" || m == "isolate" || m == "voiceisolate" || m == "profile") return "voice";
+        if (m == "ffmpeg" || m == "spectral" || m == "afftdn") return "ffmpeg";
+        return deepFilterAvailable ? "deepfilter" : "ffmpeg";
+    }
+
+    /// <summary>
+    /// Builds the voice profile of the sample at path (decoded to 48 kHz mono) and saves it to
+    /// profilePath (default: voice-profile.bin in the work dir).
+    /// </summary>
+    public Dictionary<string, object> BuildVoiceProfile(Dictionary<string, object> cmd)
+    {
+        var reply = ToolReply("voice_profile_result", cmd);
+        string input = CmdStr(cmd, "path");
+        if (string.IsNullOrWhiteSpace(input) || !File.Exists(input)) return Fail(reply, "input-missing");
+        string profilePath = CmdStr(cmd, "profilePath");
+        if (string.IsNullOrWhiteSpace(profilePath)) profilePath = Path.Combine(_workDir, "voice-profile.bin");
+
+        float[] pcm = DecodeMono(input);
+        if (pcm == null) return Fail(reply, "decode-failed");
+        if (pcm.Length < AudioRate) return Fail(reply, "sample-too-short");
+        double peak, rmsDb;
+        Level(pcm, out peak, out rmsDb);
+        if (peak < 0.003) return Fail(reply, "sample-silent");
+        VoiceProfileIsolator.Profile profile = VoiceProfileIsolator.BuildFromPcm(pcm, pcm.Length);
+        if (profile == null) return Fail(reply, "profile-failed");
+        VoiceProfileIsolator.Save(profile, profilePath);
+        reply["ok"] = true;
+        reply["path"] = profilePath;
+        reply["frames"] = profile.FrameCount;
+        reply["seconds"] = pcm.Length / (double)AudioRate;
+        return reply;
+    }
+
+    /// <summary>The file as 48 kHz mono float samples through ffmpeg, or null.</summary>
+    private float[] DecodeMono(string path)
+    {
+        string raw = Path.Combine(_workDir, "decode-" + Guid.NewGuid().ToString("N") + ".f32");
+        try
+        {
+            if (!RunFfmpeg("-hide_banner -loglevel error -y -i " + Quote(path) + " -ac 1 -ar " + AudioRate + " -f f32le " + Quote(raw), 300000))
+                return null;
+            byte[] bytes = File.ReadAllBytes(raw);
+            var pcm = new float[bytes.Length / 4];
+            Buffer.BlockCopy(bytes, 0, pcm, 0, pcm.Length * 4);
+            return pcm;
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine("[audio] decode: " + ex.Message);
+            return null;
+        }
+        finally
+        {
+            try { File.Delete(raw); } catch { }
+        }
+    }
+
+    /// <summary>Writes 48 kHz mono float samples to path, in the format its extension names.</summary>
+    private bool EncodeMono(float[] pcm, string path)
+    {
+        string raw = Path.Combine(_workDir, "encode-" + Guid.NewGuid().ToString("N") + ".f32");
+        try
+        {
+            var bytes = new byte[pcm.Length * 4];
+            Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+            File.WriteAllBytes(raw, bytes);
+            return RunFfmpeg("-hide_banner -loglevel error -y -f f32le -ar " + AudioRate + " -ac 1 -i " + Quote(raw) + " " + Quote(path), 300000);
+        }
+        finally
+        {
+            try { File.Delete(raw); } catch { }
+        }
+    }
+
+    private static void Level(float[] pcm, out double peak, out double rmsDb)
+    {
+        double sum = 0;
+        peak = 0;
+        foreach (float v in pcm)
+        {
+            double a = Math.Abs(v);
+            if (a > peak) peak = a;
+            sum += v * (double)v;
+        }
+        double rms = pcm.Length > 0 ? Math.Sqrt(sum / pcm.Length) : 0;
+        rmsDb = rms > 1e-9 ? 20 * Math.Log10(rms) : -180;
+    }
+
+    private static Dictionary<string, object> ToolReply(string type, Dictionary<string, object> cmd)
+    {
+        return new Dictionary<string, object> { { "type", type }, { "ok", false }, { "reqId", CmdStr(cmd, "reqId") ?? "" } };
+    }
+
+    private static Dictionary<string, object> Fail(Dictionary<string, object> reply, string reason)
+    {
+        reply["ok"] = false;
+        reply["reason"] = reason;
+        return reply;
+    }
+
+    private static string CmdStr(Dictionary<string, object> d, string key)
+    {
+        if (d == null || !d.ContainsKey(key) || d[key] == null) return null;
+        return Convert.ToString(d[key], CultureInfo.InvariantCulture);
+    }
+}
