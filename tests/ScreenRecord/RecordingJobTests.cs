@@ -20,7 +20,7 @@ public class RecordingJobTests
 
             d.Send("{\"cmd\":\"start_buffer\",\"minutes\":1,\"segmentSeconds\":2,\"captureAudio\":false}");
             Assert.Equal("start_buffer", d.WaitType("ok")["cmd"]);
-            var st = d.WaitFor(m => Equals(m["type"], "state") && Convert.ToDouble(m["secondsBuffered"]) >= 4);
+            var st = d.WaitFor(m => Equals(m["type"], "state") && Convert.ToDouble(m["secondsBuffered"]) >= 6);
             Assert.Equal(true, st["buffering"]);
             Assert.Equal("buffer", st["mode"]);
             Assert.Equal("gdigrab-desktop", st["captureInput"]);
@@ -34,7 +34,7 @@ public class RecordingJobTests
             Assert.Equal("replay", saved["kind"]);
             var probe = Media.Probe(replay);
             Assert.Equal(1280, probe.Width);
-            Assert.InRange(probe.Duration, 3, 12);
+            Assert.InRange(probe.Duration, 3, 14);
 
             d.Send("{\"cmd\":\"stop_buffer\"}");
             Assert.Equal("stop_buffer", d.WaitType("ok")["cmd"]);
