@@ -220,6 +220,7 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
             // Old segments are cleared first. Otherwise leftover seg_ files from an earlier run
             // would sort among the new numbering, which restarts at 00000, and get mixed into a
             // replay.
+            _forceGdi = _forceCpu = false;
             ApplyQualityPreset();
             ClearRing();
             Directory.CreateDirectory(_ringDir);
@@ -265,6 +266,7 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
                 StopProc(ref _recordProc);
                 StopAudio(ref _recordAudio);
             }
+            _forceGdi = _forceCpu = false;
             ApplyQualityPreset();
             string dir = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(dir))
@@ -484,6 +486,7 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
 
     private Process StartFfmpeg(string args)
     {
+        if (args == null) return null;
         ProcessStartInfo psi = new ProcessStartInfo();
         psi.FileName = _ffmpeg;
         psi.Arguments = args;

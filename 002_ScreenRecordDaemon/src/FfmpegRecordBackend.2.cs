@@ -32,7 +32,8 @@ internal sealed partial class FfmpegRecordBackend
 
     /// <summary>
     /// ffmpeg arguments for the buffer ring (segment) or a recording: the configured video source
-    /// first, then one raw PCM input per audio source, the encoder and the track maps.
+    /// first, then one raw PCM input per audio source, the encoder and the track maps. Null when
+    /// the source has no video input: its Fault becomes the capture fault and no ffmpeg starts.
     /// </summary>
     private string BuildCaptureArgs(bool segment, string output, AudioBundle audio)
     {
@@ -42,15 +43,17 @@ internal sealed partial class FfmpegRecordBackend
         FfmpegVideoInput.Spec spec = FfmpegVideoInput.Build(_cfg, fps, _forceGdi, HasFilter, null, out wgc);
         if (segment) { _bufferWgc = wgc; _bufferInput = spec.Kind; }
         else { _recordWgc = wgc; _recordInput = spec.Kind; }
-        if (!string.IsNullOrEmpty(spec.Fault))
-        {
-            Console.Error.WriteLine("[ffmpeg] capture source: " + spec.Fault);
-            if (string.IsNullOrEmpty(spec.Args)) _captureFault = spec.Fault;
-        }
-        _stallReported = false;
+        if (!string.IsNullOrEmpty(spec.Fault)) Console.Error.WriteLine("[ffmpeg] capture source: " + spec.Fault);
         _lastCaptureBytes = -1;
         _lastWriteUtc = DateTime.MinValue;
         _captureStartedUtc = DateTime.UtcNow;
+        // With no video input the input's fault is the one reported, not a generic stall.
+        _stallReported = string.IsNullOrEmpty(spec.Args);
+        if (_stallReported)
+        {
+            _captureFault = spec.Fault;
+            return null;
+        }
 
         bool d3d11Frames = spec.Kind.IndexOf("ddagrab", StringComparison.OrdinalIgnoreCase) >= 0;
         string encoderArgs = FfmpegEncodeArgs.Build(_encoder, _cfg, d3d11Frames, spec.CropX, spec.CropY, spec.CropW, spec.CropH);
@@ -285,7 +288,8 @@ internal sealed partial class FfmpegRecordBackend
 
     /// <summary>
     /// Waits up to 6 s for each wanted capture to write; a capture whose ffmpeg died is started
-    /// again once with GDI capture and, after a hardware encoder, a software one.
+    /// again once with GDI capture and, after a hardware encoder, a software one, until the next
+    /// start. A capture that started no ffmpeg (no video input) is not retried.
     /// </summary>
     public bool EnsureCaptureHealthy(bool wantBuffer, bool wantRecording)
     {
@@ -298,7 +302,7 @@ internal sealed partial class FfmpegRecordBackend
                 if ((wantBuffer && !_buffering) || (wantRecording && !_recording)) return false;
                 if (!WantedAlive(wantBuffer, wantRecording))
                 {
-                    if (_forceGdi) return false;
+                    if (_forceGdi || (wantBuffer && _bufferProc == null) || (wantRecording && _recordProc == null)) return false;
                     RetryWithGdi(wantBuffer, wantRecording);
                 }
                 else if ((!wantBuffer || RingBytes() > 0) && (!wantRecording || RecordingFileBytes() > 0))

@@ -45,24 +45,26 @@ public class RecordingJobTests
 
     private static void RecordAndCheck(string extraJson, int width, int height, string input)
     {
-        using (var d = new DaemonProcess(Exe))
-        {
-            string path = Path.Combine(d.Home, "rec.mp4");
-            d.Send("{\"cmd\":\"start_recording\",\"path\":\"" + Q(path) + "\",\"captureAudio\":false" + extraJson + "}");
-            Assert.Equal("start_recording", d.WaitType("ok")["cmd"]);
-            var st = d.WaitFor(m => Equals(m["type"], "state") && Convert.ToDouble(m["secondsRecording"]) >= 2);
-            Assert.Equal(true, st["recording"]);
-            Assert.Equal(input, st["captureInput"]);
-            Assert.Equal(true, st["captureHealthy"]);
-            d.Send("{\"cmd\":\"stop_recording\"}");
-            var saved = d.WaitType("saved");
-            Assert.Equal("recording", saved["kind"]);
-            Assert.True(Convert.ToDouble(saved["durationSec"]) >= 2);
-            var probe = Media.Probe(path);
-            Assert.Equal(width, probe.Width);
-            Assert.Equal(height, probe.Height);
-            Assert.True(probe.Duration >= 1.5);
-        }
+        using (var d = new DaemonProcess(Exe)) RecordAndCheck(d, extraJson, width, height, input);
+    }
+
+    private static void RecordAndCheck(DaemonProcess d, string extraJson, int width, int height, string input)
+    {
+        string path = Path.Combine(d.Home, "rec.mp4");
+        d.Send("{\"cmd\":\"start_recording\",\"path\":\"" + Q(path) + "\",\"captureAudio\":false" + extraJson + "}");
+        Assert.Equal("start_recording", d.WaitType("ok")["cmd"]);
+        var st = d.WaitFor(m => Equals(m["type"], "state") && Convert.ToDouble(m["secondsRecording"]) >= 2);
+        Assert.Equal(true, st["recording"]);
+        Assert.Equal(input, st["captureInput"]);
+        Assert.Equal(true, st["captureHealthy"]);
+        d.Send("{\"cmd\":\"stop_recording\"}");
+        var saved = d.WaitType("saved");
+        Assert.Equal("recording", saved["kind"]);
+        Assert.True(Convert.ToDouble(saved["durationSec"]) >= 2);
+        var probe = Media.Probe(path);
+        Assert.Equal(width, probe.Width);
+        Assert.Equal(height, probe.Height);
+        Assert.True(probe.Duration >= 1.5);
     }
 
     [Fact]
@@ -97,7 +99,7 @@ public class RecordingJobTests
     }
 
     [Fact]
-    public void A_capture_that_writes_nothing_fails_to_start()
+    public void A_capture_that_writes_nothing_fails_to_start_and_the_next_window_recording_keeps_its_source()
     {
         using (var d = new DaemonProcess(Exe))
         {
@@ -105,6 +107,13 @@ public class RecordingJobTests
                    "\",\"captureAudio\":false,\"cropX\":5000,\"cropY\":5000,\"cropW\":320,\"cropH\":240}");
             var err = d.WaitFor(m => Equals(m["type"], "error") && Equals(m["code"], "start-failed"));
             Assert.Contains("Запись", (string)err["message"]);
+
+            using (var win = System.Diagnostics.Process.Start("xmessage", "-title RecAfterFail -geometry 300x200+40+40 target"))
+            {
+                Thread.Sleep(800);
+                try { RecordAndCheck(d, ",\"videoSource\":\"window\",\"windowTitle\":\"RecAfterFail\"", 300, 200, "gdigrab-title"); }
+                finally { win.Kill(); }
+            }
         }
     }
 
