@@ -351,7 +351,7 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
                 sb.Append(seg.Replace("\\", "/").Replace("'", "'\\''"));
                 sb.AppendLine("'");
             }
-            File.WriteAllText(concatFile, sb.ToString(), Encoding.ASCII);
+            File.WriteAllText(concatFile, sb.ToString(), new UTF8Encoding(false));
 
             // The result goes to a temp file first so an existing file at path stays intact if
             // concat fails or times out (120 s).
@@ -430,7 +430,7 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
                 if (segs.Count > 0)
                 {
                     secondsBuffered = Math.Min(_cfg.BufferMinutes * 60.0,
-                        segs.Count * Math.Max(1, _cfg.SegmentSeconds));
+                        segs.Count * Math.Max(2, _cfg.SegmentSeconds));
                 }
             }
             double secondsRec = 0;
@@ -651,12 +651,12 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
     }
 
     /// <summary>
-    /// Trims every 2 s until _gcStop is set. Exceptions are swallowed so the loop survives a file
-    /// that is briefly locked.
+    /// Trims every 2 s until _gcStop is set or StartBuffer starts another thread. Exceptions are
+    /// swallowed so the loop survives a file that is briefly locked.
     /// </summary>
     private void RingGcLoop()
     {
-        while (!_gcStop)
+        while (!_gcStop && _ringGcThread == Thread.CurrentThread)
         {
             try
             {

@@ -80,6 +80,7 @@ internal static class AudioProcessLister {
       string mainTitle = "";
       string description = "";
       float peak = 0f;
+      Process p = null;
       try {
         try {
           // The peak is read before the process lookup, so a process that exits between the two
@@ -88,7 +89,7 @@ internal static class AudioProcessLister {
         } catch {
           peak = 0f;
         }
-        Process p = Process.GetProcessById(pid);
+        p = Process.GetProcessById(pid);
         name = p.ProcessName ?? "";
         try {
           // MainModule can throw on processes of another bitness or with higher rights. The
@@ -114,6 +115,8 @@ internal static class AudioProcessLister {
         // If the process is gone or cannot be opened, the session is dropped instead of being
         // listed without a name.
         continue;
+      } finally {
+        try { if (p != null) { p.Dispose(); } } catch {}
       }
       // Names in the ignore list are system hosts or UI helper processes. They are removed here so
       // they never take the slot of the real program's key.

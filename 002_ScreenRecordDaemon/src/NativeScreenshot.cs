@@ -132,15 +132,16 @@ internal static class NativeScreenshot
             catch (Exception ex) { Console.Error.WriteLine("[screenshot] StretchBlt failed: " + ex.Message); }
         }
 
+        Bitmap full = null, scaled = null;
         try
         {
-            var full = new Bitmap(srcW, srcH, PixelFormat.Format32bppArgb);
+            full = new Bitmap(srcW, srcH, PixelFormat.Format32bppArgb);
             using (var g = Graphics.FromImage(full))
                 g.CopyFromScreen(x, y, 0, 0, new Size(srcW, srcH), CopyPixelOperation.SourceCopy);
             // Without resizing, the caller takes ownership of the full bitmap.
             if (!needResize) return full;
 
-            var scaled = new Bitmap(outW, outH, PixelFormat.Format32bppArgb);
+            scaled = new Bitmap(outW, outH, PixelFormat.Format32bppArgb);
             using (var g = Graphics.FromImage(scaled))
             {
                 // Speed-oriented settings with bilinear filtering; SourceCopy overwrites pixels
@@ -158,6 +159,8 @@ internal static class NativeScreenshot
         catch (Exception ex)
         {
             Console.Error.WriteLine("[screenshot] CopyFromScreen failed: " + ex.Message);
+            if (scaled != null) scaled.Dispose();
+            if (full != null) full.Dispose();
         }
 
         return CaptureStretch(x, y, srcW, srcH, outW, outH);

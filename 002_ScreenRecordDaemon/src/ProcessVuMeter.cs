@@ -93,9 +93,11 @@ internal static class ProcessVuMeter {
           if (!pipe.Start(2000)) { try { pipe.Dispose(); } catch {} continue; }
 
           lock (Gate) {
-            // Re-checked under the lock after the up-to-2s start: if no request came for over 5s
-            // the meter is no longer wanted, so the new pipe is dropped instead of installed.
-            if (MonoMs() - slot.LastTouchMs > 5000) { try { pipe.Dispose(); } catch {} System.Threading.Interlocked.Exchange(ref slot.Starting, 0); return; }
+            // Re-checked under the lock after the up-to-2s start: if no request came for over 5s,
+            // or the watchdog or Shutdown removed the slot, the meter is no longer wanted, so the
+            // new pipe is dropped instead of installed.
+            Slot current;
+            if (MonoMs() - slot.LastTouchMs > 5000 || !Slots.TryGetValue(slot.Key, out current) || current != slot) { try { pipe.Dispose(); } catch {} System.Threading.Interlocked.Exchange(ref slot.Starting, 0); return; }
             StopSlotPipe_NoLock(slot);
             slot.Pipe = pipe;
             slot.Pid = pid;
@@ -174,8 +176,8 @@ internal static class ProcessVuMeter {
   private static bool IsPidAlive(int pid) {
     if (pid <= 0) return false;
     try {
-      var p = System.Diagnostics.Process.GetProcessById(pid);
-      return p != null && !p.HasExited;
+      using (var p = System.Diagnostics.Process.GetProcessById(pid))
+        return p != null && !p.HasExited;
     } catch { return false; }
   }
 }

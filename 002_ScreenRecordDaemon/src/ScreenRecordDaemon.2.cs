@@ -838,12 +838,13 @@ internal static class MicVuMeter
                 }
                 if (dev == null) return;
                 WasapiCapture cap = new WasapiCapture(dev, true, 50);
+                // Held at once, so the catch below disposes it if subscribing or starting throws.
+                Capture = cap;
                 // Only the IeeeFloat tag selects float parsing. Every other format is read as
                 // 16-bit samples.
                 IsFloatFormat = cap.WaveFormat != null && cap.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat;
                 cap.DataAvailable += OnData;
                 cap.StartRecording();
-                Capture = cap;
                 DeviceId = wantId;
                 PcmPeak = 0;
             }

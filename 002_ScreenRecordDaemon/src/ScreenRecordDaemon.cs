@@ -650,11 +650,12 @@ internal static class ScreenRecordDaemon
                 case "list_windows":
                     HandleListWindows();
                     break;
-                // Clearing Running only ends the loops. Shutdown runs after the main loop sees the
-                // flag, which means after the next stdin line or, in service mode, within 500 ms.
+                // Clearing Running ends the loops. In service mode the main thread may still be
+                // blocked reading stdin, so Shutdown runs here and the process ends.
                 case "shutdown":
                 case "quit":
                     Running = false;
+                    if (ServiceMode) { Shutdown(); Environment.Exit(0); }
                     break;
                 default:
                     EmitError("unknown-cmd", name ?? "");
@@ -1186,10 +1187,11 @@ internal static class ScreenRecordDaemon
     /// </summary>
     private static double DevicePeak(bool capture, string deviceId)
     {
+        NAudio.CoreAudioApi.MMDeviceEnumerator en = null;
+        NAudio.CoreAudioApi.MMDevice d = null;
         try
         {
-            var en = new NAudio.CoreAudioApi.MMDeviceEnumerator();
-            NAudio.CoreAudioApi.MMDevice d = null;
+            en = new NAudio.CoreAudioApi.MMDeviceEnumerator();
             if (!String.IsNullOrWhiteSpace(deviceId))
             {
                 try { d = en.GetDevice(deviceId.Trim()); } catch { d = null; }
@@ -1222,6 +1224,12 @@ internal static class ScreenRecordDaemon
             return Math.Max(0.0, Math.Min(1.0, (double)d.AudioMeterInformation.MasterPeakValue));
         }
         catch { return 0.0; }
+        finally
+        {
+            // A capture that MicVuMeter started holds its own audio client, not this device.
+            try { if (d != null) d.Dispose(); } catch { }
+            try { if (en != null) en.Dispose(); } catch { }
+        }
     }
 
     private static Dictionary<string, object> GetAudioLevels(Dictionary<string, object> cmd)

@@ -277,11 +277,12 @@ internal sealed class WgcWindowCapture : IDisposable {
                 }
 
                 // Frames are scheduled on an absolute timeline so that sleep jitter does not build
-                // up. Each sleep is capped at 50 ms, and falling more than 200 ms behind resets
-                // the schedule instead of bursting frames to catch up.
+                // up. The sleep lasts until the next frame is due (at most one frame, 100 ms at
+                // 10 fps), and falling more than 200 ms behind resets the schedule instead of
+                // bursting frames to catch up.
                 next = next.Add(frameDur);
                 int sleepMs = (int)(next - DateTime.UtcNow).TotalMilliseconds;
-                if (sleepMs > 1) Thread.Sleep(Math.Min(sleepMs, 50));
+                if (sleepMs > 1) Thread.Sleep(sleepMs);
                 else if (sleepMs < -200) next = DateTime.UtcNow;
             } catch (Exception ex) {
                 if (!_stop) {

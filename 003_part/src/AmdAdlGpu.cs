@@ -147,8 +147,10 @@ internal sealed class AmdAdlGpu : IDisposable
 
     public bool TryInit()
     {
-        // A second call after success returns at once without reloading.
+        // A second call after success returns at once without reloading. After a failed call,
+        // the context and library it left are released before they are loaded again.
         if (_ready) return true;
+        Dispose();
         var dll = FindAdlPath();
         if (string.IsNullOrEmpty(dll)) { Console.Error.WriteLine("[adl] atiadlxx.dll not found (нет AMD драйвера?)"); return false; }
         _lib = LoadLibrary(dll);

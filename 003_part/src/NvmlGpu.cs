@@ -300,7 +300,7 @@ sealed class NvmlGpu : IDisposable
         public int FieldId;
         public int ScopeId;
         public long Timestamp;
-        public int LatencyUsec;
+        public long LatencyUsec;
         public int ValueType;
         public int NvmlReturn;
         public long Value;

@@ -13,7 +13,8 @@ public class RecordingJobTests
     [Fact]
     public void Buffer_fills_saves_a_replay_and_stops()
     {
-        using (var d = new DaemonProcess(Exe))
+        // A home (so a work folder) with a non-Latin name, as in a user profile named in Cyrillic.
+        using (var d = new DaemonProcess(Exe, home: Path.Combine(Path.GetTempPath(), "запись-" + Guid.NewGuid().ToString("N"))))
         {
             d.Send("{\"cmd\":\"save_replay\",\"path\":\"" + Q(Path.Combine(d.Home, "none.mp4")) + "\"}");
             Assert.Equal("save-failed", d.WaitType("error")["code"]);

@@ -396,6 +396,14 @@ internal sealed class DeepFilterLadspa : IDisposable
         EnsureIoBuffers(FrameSamples);
 
         int written = 0;
+        // Pending output goes first, before new frames, because it is older. Each sample removed
+        // shifts the array left, so draining n samples costs about n squared copies.
+        while (written < outMax && _outPendingCount > 0)
+        {
+            output[outOffset + written] = _outPending[0];
+            Array.Copy(_outPending, 1, _outPending, 0, --_outPendingCount);
+            written++;
+        }
         for (int i = 0; i < count; i++)
         {
             // The input sample is dropped here because there is no room left in the pending
@@ -441,15 +449,6 @@ internal sealed class DeepFilterLadspa : IDisposable
                     break;
                 }
             }
-        }
-
-        // Pending output goes last, after new frames. Each sample removed shifts the array left,
-        // so draining n samples costs about n squared copies.
-        while (written < outMax && _outPendingCount > 0)
-        {
-            output[outOffset + written] = _outPending[0];
-            Array.Copy(_outPending, 1, _outPending, 0, --_outPendingCount);
-            written++;
         }
 
         return written;
