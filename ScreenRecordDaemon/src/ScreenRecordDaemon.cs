@@ -254,22 +254,22 @@ internal static class ScreenRecordDaemon
         {
             try
             {
-                bool haveBackend;
+                bool captureAlive;
                 // Gate is taken separately for each check and released during the sleep. Other
                 // commands are not blocked for the 2.2 s.
                 lock (Gate)
                 {
                     if (!Running || Backend == null) return;
-                    haveBackend = Backend.EnsureCaptureHealthy(wantBuffer, wantRecording);
+                    captureAlive = Backend.EnsureCaptureHealthy(wantBuffer, wantRecording);
                     EmitBackendState();
-                    if (haveBackend) return;
+                    if (captureAlive) return;
                     var s = Backend.GetStatus();
                     // If the health check fails but the backend still reports the wanted buffering
                     // or recording, the process may still be warming up. The second check decides.
                     var keepAlive = (wantBuffer && s.Buffering) || (wantRecording && s.Recording);
                     if (keepAlive)
                     {
-                        haveBackend = true;
+                        captureAlive = true;
                     }
                     else
                     {
@@ -280,7 +280,7 @@ internal static class ScreenRecordDaemon
                     }
                 }
                 // The second check is skipped only when the first one already sent start-failed.
-                if (!haveBackend) return;
+                if (!captureAlive) return;
                 try { Thread.Sleep(2200); } catch { }
                 lock (Gate)
                 {
@@ -517,19 +517,19 @@ internal static class ScreenRecordDaemon
                     Backend.StartBuffer();
                     // Recording state is read right after the buffer starts, so the health check
                     // also watches an ongoing recording.
-                    var bufAlso = Backend.GetStatus().Recording;
+                    var recordingAlso = Backend.GetStatus().Recording;
                     EmitBackendState();
                     // If capture shows signs of life at once, the reply is ok and the slower check
                     // runs in the background. Otherwise the health check runs inline while Gate is
                     // held, and the reply depends on its result.
-                    if (Backend.QuickCaptureStarted(true, bufAlso))
+                    if (Backend.QuickCaptureStarted(true, recordingAlso))
                     {
                         Emit(new Dictionary<string, object> { { "type", "ok" }, { "cmd", "start_buffer" } });
-                        QueueCaptureHealthCheck(true, bufAlso);
+                        QueueCaptureHealthCheck(true, recordingAlso);
                     }
                     else
                     {
-                        var bufHealthy = Backend.EnsureCaptureHealthy(true, bufAlso);
+                        var bufHealthy = Backend.EnsureCaptureHealthy(true, recordingAlso);
                         EmitBackendState();
                         if (!bufHealthy || !Backend.GetStatus().Buffering)
                         {
@@ -1215,13 +1215,13 @@ internal static class ScreenRecordDaemon
                 try
                 {
                     if (d.AudioMeterInformation != null)
-                        meter = Math.Max(0.0, Math.Min(1.0, (double)d.AudioMeterInformation.MasterPeakValue));
+                        meter = Math.Max(0.0, Math.Min(1.0, d.AudioMeterInformation.MasterPeakValue));
                 }
                 catch { meter = 0.0; }
                 return watcher > meter ? watcher : meter;
             }
             if (d.AudioMeterInformation == null) return 0.0;
-            return Math.Max(0.0, Math.Min(1.0, (double)d.AudioMeterInformation.MasterPeakValue));
+            return Math.Max(0.0, Math.Min(1.0, d.AudioMeterInformation.MasterPeakValue));
         }
         catch { return 0.0; }
         finally
@@ -1263,7 +1263,7 @@ internal static class ScreenRecordDaemon
                         int pid = 0;
                         // Unlike ParseProcessTracks, a fractional pid fails to convert here and
                         // becomes 0.
-                        try { pid = Convert.ToInt32(d.ContainsKey("pid") ? d["pid"] : (object)0); } catch { pid = 0; }
+                        try { pid = Convert.ToInt32(d.ContainsKey("pid") ? d["pid"] : 0); } catch { pid = 0; }
                         trackIds.Add(id);
                         trackExes.Add(exe);
                         trackPids.Add(pid);
@@ -1282,12 +1282,12 @@ internal static class ScreenRecordDaemon
                     
                     // Peaks are matched by exe name in lower case without ".exe". Example:
                     // "Game.EXE" looks up "game". An empty exe gets only the watcher value.
-                    var base_exe = (exe ?? "").ToLowerInvariant();
-                    if (base_exe.EndsWith(".exe")) base_exe = base_exe.Substring(0, base_exe.Length - 4);
+                    var baseExe = (exe ?? "").ToLowerInvariant();
+                    if (baseExe.EndsWith(".exe")) baseExe = baseExe.Substring(0, baseExe.Length - 4);
                     
                     float baseline = 0.0f;
-                    if (!String.IsNullOrWhiteSpace(base_exe) && map.ContainsKey(base_exe))
-                        baseline = map[base_exe];
+                    if (!String.IsNullOrWhiteSpace(baseExe) && map.ContainsKey(baseExe))
+                        baseline = map[baseExe];
                         
                     try { ProcessVuMeter.Touch(id, exe, trackPids[i]); } catch { }
                     
@@ -1296,7 +1296,7 @@ internal static class ScreenRecordDaemon
                     
                     // The reported peak is the higher of the session peak and ProcessVuMeter's
                     // value.
-                    double pPeak = Math.Max((double)baseline, watcher);
+                    double pPeak = Math.Max(baseline, watcher);
                     
                     procs.Add(new Dictionary<string, object>
                     {
