@@ -74,8 +74,7 @@ internal static class MicVuMeter
     {
         lock (Gate)
         {
-            double v = Math.Max(0, Math.Min(1, PcmPeak));
-            return v;
+            return Math.Max(0, Math.Min(1, PcmPeak));
         }
     }
 
@@ -110,7 +109,7 @@ internal static class MicVuMeter
                     float a = f < 0 ? -f : f;
                     if (a > pk) pk = a;
                 }
-                mx = Math.Min(1.0, (double)pk);
+                mx = Math.Min(1.0, pk);
             }
             else
             {

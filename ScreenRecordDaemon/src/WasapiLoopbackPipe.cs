@@ -593,7 +593,7 @@ internal sealed class WasapiLoopbackPipe : IDisposable
 
         // 0.70710677 is 1/√2, about -3 dB, and is applied to every channel that is folded into L
         // and R. Sums can exceed full scale; WriteS16Stereo clamps them.
-        const float kC = 0.70710677f;
+        const float foldGain = 0.70710677f;
         for (int f = 0; f < inFrames; f++)
         {
             int baseSample = f * ch;
@@ -602,28 +602,28 @@ internal sealed class WasapiLoopbackPipe : IDisposable
             if (ch == 3)
             {
                 // L R C
-                float c = SampleAt(interleavedS16, baseSample + 2) * kC;
+                float c = SampleAt(interleavedS16, baseSample + 2) * foldGain;
                 l += c;
                 r += c;
             }
             else if (ch == 4)
             {
                 // FL FR BL BR
-                l += SampleAt(interleavedS16, baseSample + 2) * kC;
-                r += SampleAt(interleavedS16, baseSample + 3) * kC;
+                l += SampleAt(interleavedS16, baseSample + 2) * foldGain;
+                r += SampleAt(interleavedS16, baseSample + 3) * foldGain;
             }
             else if (ch >= 6)
             {
                 // FL FR FC LFE BL BR …
-                float fc = SampleAt(interleavedS16, baseSample + 2) * kC;
+                float fc = SampleAt(interleavedS16, baseSample + 2) * foldGain;
                 l += fc;
                 r += fc;
-                l += SampleAt(interleavedS16, baseSample + 4) * kC;
-                r += SampleAt(interleavedS16, baseSample + 5) * kC;
+                l += SampleAt(interleavedS16, baseSample + 4) * foldGain;
+                r += SampleAt(interleavedS16, baseSample + 5) * foldGain;
                 if (ch >= 8)
                 {
-                    l += SampleAt(interleavedS16, baseSample + 6) * kC;
-                    r += SampleAt(interleavedS16, baseSample + 7) * kC;
+                    l += SampleAt(interleavedS16, baseSample + 6) * foldGain;
+                    r += SampleAt(interleavedS16, baseSample + 7) * foldGain;
                 }
             }
 
@@ -676,7 +676,7 @@ internal sealed class WasapiLoopbackPipe : IDisposable
             catch { }
         }
         // 32-bit Extensible without a PCM subformat is treated as float
-        if ((int)fmt.Encoding == (int)WaveFormatEncoding.Extensible && fmt.BitsPerSample == 32)
+        if (fmt.Encoding == WaveFormatEncoding.Extensible && fmt.BitsPerSample == 32)
         {
             if (ext != null)
             {
@@ -692,7 +692,7 @@ internal sealed class WasapiLoopbackPipe : IDisposable
     {
         WaveFormatExtensible ext = fmt as WaveFormatExtensible;
         // A plain WaveFormat tagged Extensible, with no subformat to inspect, counts as PCM here.
-        if (ext == null) return fmt != null && (int)fmt.Encoding == (int)WaveFormatEncoding.Extensible;
+        if (ext == null) return fmt != null && fmt.Encoding == WaveFormatEncoding.Extensible;
         try { return ext.SubFormat == SubtypePcm; }
         catch { return false; }
     }
