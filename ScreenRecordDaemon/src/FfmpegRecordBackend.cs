@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 
 /// <summary>
-/// 录屏后端 A：ffmpeg ddagrab/gdigrab + segment ring buffer
+/// 录屏后端：ffmpeg ddagrab/gdigrab + segment ring buffer
 /// </summary>
 internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
 {
@@ -630,12 +630,7 @@ internal sealed partial class FfmpegRecordBackend : IRecordBackend, IDisposable
             int maxSegments = Math.Max(1, (int)Math.Ceiling(windowSec / segSec) + 1);
             if (files.Length > maxSegments)
             {
-                for (int i = 0; i < files.Length - maxSegments; i++)
-                {
-                    list.Add(files[i]);
-                }
                 int start = files.Length - maxSegments;
-                list.Clear();
                 for (int j = start; j < files.Length; j++)
                 {
                     list.Add(files[j]);
