@@ -16,17 +16,12 @@ internal static class FfmpegEncodeArgs
     /// <summary>CQ/QP range 0–51 (x264/NVENC/AMF/QSV all accept this range).</summary>
     public static int ClampCq(int cq, string encoder)
     {
-        var enc = (encoder ?? "").ToLowerInvariant();
-        int v = cq;
         // Zero or negative means use the default (23), and the result is clamped to 0–51.
-        if (v <= 0)
-            v = DefaultCq(encoder);
+        if (cq <= 0)
+            cq = DefaultCq(encoder);
 
-        // All supported toolchains share 0–51; keep a conservative clamp for odd ffmpeg builds.
-        if (enc.Contains("nvenc") || enc.Contains("qsv") || enc.Contains("x264") || enc.Contains("x265") ||
-            enc.Contains("aom") || enc.Contains("svt"))
-            return Math.Min(51, Math.Max(0, v));
-        return Math.Min(51, Math.Max(0, v));
+        // All supported toolchains share 0–51; the same clamp also holds for odd ffmpeg builds.
+        return Math.Min(51, Math.Max(0, cq));
     }
 
     public static int DefaultCq(string encoder)
