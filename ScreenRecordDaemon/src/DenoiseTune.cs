@@ -23,9 +23,9 @@ internal sealed class DenoiseTune
     public static DenoiseTune FromCmd(Dictionary<string, object> cmd, string strengthFallback)
     {
         if (cmd == null) return FromPreset(strengthFallback);
-        int? n = Read01(cmd, "noise");
-        int? v = Read01(cmd, "voice");
-        int? c = Read01(cmd, "clicks");
+        int? n = ReadPercent(cmd, "noise");
+        int? v = ReadPercent(cmd, "voice");
+        int? c = ReadPercent(cmd, "clicks");
         // Top-level slider keys win; the nested "custom" dictionary is read only when none of them
         // are present.
         if (!n.HasValue && !v.HasValue && !c.HasValue)
@@ -34,7 +34,7 @@ internal sealed class DenoiseTune
             if (cmd.TryGetValue("custom", out custom) && custom is Dictionary<string, object>)
             {
                 var d = (Dictionary<string, object>)custom;
-                n = Read01(d, "noise"); v = Read01(d, "voice"); c = Read01(d, "clicks");
+                n = ReadPercent(d, "noise"); v = ReadPercent(d, "voice"); c = ReadPercent(d, "clicks");
             }
         }
         if (!n.HasValue && !v.HasValue && !c.HasValue) return FromPreset(strengthFallback);
@@ -59,7 +59,7 @@ internal sealed class DenoiseTune
         };
     }
 
-    private static int? Read01(Dictionary<string, object> d, string key)
+    private static int? ReadPercent(Dictionary<string, object> d, string key)
     {
         if (d == null || !d.ContainsKey(key) || d[key] == null) return null;
         try
@@ -68,46 +68,46 @@ internal sealed class DenoiseTune
             // nearest integer and clamp to 0-100.
             double v = Convert.ToDouble(d[key]);
             if (double.IsNaN(v) || double.IsInfinity(v)) return null;
-            return Clamp01i((int)Math.Round(v));
+            return ClampPercent((int)Math.Round(v));
         }
         catch { return null; }
     }
 
-    private static int Clamp01i(int v) { if (v < 0) return 0; if (v > 100) return 100; return v; }
+    private static int ClampPercent(int v) { if (v < 0) return 0; if (v > 100) return 100; return v; }
 
-    private static float T(int v) { return Clamp01i(v) / 100f; }
+    private static float Fraction(int v) { return ClampPercent(v) / 100f; }
     /// <summary>
     /// Reversed ranges such as 0.40 to 0.04 make that parameter fall as the slider rises.
     /// </summary>
     private static float Lerp(float a, float b, float t) { if (t < 0) t = 0; if (t > 1) t = 1; return a + (b - a) * t; }
 
-    public float Atten { get { return Lerp(22f, 55f, T(Noise)); } }
-    public float MaxDf { get { return Lerp(12f, 26f, T(Noise)); } }
-    public float MaxErb { get { return Lerp(22f, 32f, T(Noise)); } }
-    public float PfBeta { get { return Lerp(0.020f, 0.006f, T(Voice)); } }
+    public float Atten { get { return Lerp(22f, 55f, Fraction(Noise)); } }
+    public float MaxDf { get { return Lerp(12f, 26f, Fraction(Noise)); } }
+    public float MaxErb { get { return Lerp(22f, 32f, Fraction(Noise)); } }
+    public float PfBeta { get { return Lerp(0.020f, 0.006f, Fraction(Voice)); } }
     public float MinThresh { get { return -11f; } }
 
-    public float Aggress { get { return Lerp(0.75f, 1.55f, T(Noise)); } }
-    public float Floor { get { return Lerp(0.05f, 0.20f, T(Voice)); } }
-    public float SpeechBoost { get { return Lerp(1.02f, 1.10f, T(Noise)); } }
-    public float BinSharp { get { return Lerp(0.85f, 1.25f, T(Noise)); } }
-    public float EmaAlpha { get { return Lerp(0.26f, 0.40f, T(Noise)); } }
+    public float Aggress { get { return Lerp(0.75f, 1.55f, Fraction(Noise)); } }
+    public float Floor { get { return Lerp(0.05f, 0.20f, Fraction(Voice)); } }
+    public float SpeechBoost { get { return Lerp(1.02f, 1.10f, Fraction(Noise)); } }
+    public float BinSharp { get { return Lerp(0.85f, 1.25f, Fraction(Noise)); } }
+    public float EmaAlpha { get { return Lerp(0.26f, 0.40f, Fraction(Noise)); } }
 
     /// <summary>
     /// Fraction of voice gain kept during a click: 0.40 at Clicks 0 and 0.04 at Clicks 100.
     /// </summary>
-    public float ClickAtt { get { return Lerp(0.40f, 0.04f, T(Clicks)); } }
-    public float ClickHfMul { get { return Lerp(0.60f, 0.95f, T(Clicks)); } }
+    public float ClickAtt { get { return Lerp(0.40f, 0.04f, Fraction(Clicks)); } }
+    public float ClickHfMul { get { return Lerp(0.60f, 0.95f, Fraction(Clicks)); } }
     /// <summary>
     /// Frame-energy jump needed to flag a click; at Clicks 74 it is about 1.62.
     /// </summary>
-    public float ClickRiseThresh { get { return Lerp(2.4f, 1.35f, T(Clicks)); } }
-    public float ClickHfRatio { get { return Lerp(0.28f, 0.14f, T(Clicks)); } }
-    public float ClickMidRatio { get { return Lerp(0.32f, 0.18f, T(Clicks)); } }
-    public float ClickSimMax { get { return Lerp(0.78f, 0.52f, T(Clicks)); } }
+    public float ClickRiseThresh { get { return Lerp(2.4f, 1.35f, Fraction(Clicks)); } }
+    public float ClickHfRatio { get { return Lerp(0.28f, 0.14f, Fraction(Clicks)); } }
+    public float ClickMidRatio { get { return Lerp(0.32f, 0.18f, Fraction(Clicks)); } }
+    public float ClickSimMax { get { return Lerp(0.78f, 0.52f, Fraction(Clicks)); } }
 
-    public float AfftdnNr { get { return Lerp(8f, 16f, T(Noise)); } }
-    public float AfftdnNf { get { return Lerp(-45f, -52f, T(Noise)); } }
-    public float AgateThresh { get { return Lerp(0.0028f, 0.009f, T(Clicks)); } }
-    public float AgateRatio { get { return Lerp(2.2f, 6.0f, T(Clicks)); } }
+    public float AfftdnNr { get { return Lerp(8f, 16f, Fraction(Noise)); } }
+    public float AfftdnNf { get { return Lerp(-45f, -52f, Fraction(Noise)); } }
+    public float AgateThresh { get { return Lerp(0.0028f, 0.009f, Fraction(Clicks)); } }
+    public float AgateRatio { get { return Lerp(2.2f, 6.0f, Fraction(Clicks)); } }
 }
