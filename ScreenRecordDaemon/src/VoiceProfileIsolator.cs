@@ -251,9 +251,9 @@ internal static class VoiceProfileIsolator
             {
                 float transientLift = Clamp01((riseRatio - riseThresh * 0.85f) / 4.5f);
                 float notVoice = Clamp01((simClickMax - sim) / 0.4f);
-                float lowBand = hfRatio > hfBurstRatio ? Clamp01((hfRatio - hfBurstRatio) / 0.3f) : 0f;
-                float lowMid = midRatio > midBurstRatio ? Clamp01((midRatio - midBurstRatio) / 0.28f) : 0f;
-                float spectralClick = Math.Max(lowBand, lowMid * 0.92f);
+                float highBand = hfRatio > hfBurstRatio ? Clamp01((hfRatio - hfBurstRatio) / 0.3f) : 0f;
+                float midBand = midRatio > midBurstRatio ? Clamp01((midRatio - midBurstRatio) / 0.28f) : 0f;
+                float spectralClick = Math.Max(highBand, midBand * 0.92f);
                 // Fallback for loud, clearly non-voice jumps whose spectrum fails both band tests.
                 if (spectralClick < 0.15f && sim < simClickMax * 0.75f && frameE > profileEnergyGate * 0.35f
                     && riseRatio > riseThresh)
