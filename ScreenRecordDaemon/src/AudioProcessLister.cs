@@ -191,11 +191,11 @@ internal static class AudioProcessLister {
   /// an exe name. Otherwise the process name is prettified.
   /// </summary>
   public static string FriendlyAppName(string processName, string exe, string fileDescription, string windowTitle) {
-    string lower = (processName ?? "").Trim();
-    if (lower.Length == 0 && !string.IsNullOrWhiteSpace(exe)) {
-      lower = System.IO.Path.GetFileNameWithoutExtension(exe);
+    string name = (processName ?? "").Trim();
+    if (name.Length == 0 && !string.IsNullOrWhiteSpace(exe)) {
+      name = System.IO.Path.GetFileNameWithoutExtension(exe);
     }
-    string nameKey = lower.ToLowerInvariant();
+    string nameKey = name.ToLowerInvariant();
     string exeKey = (exe ?? "").ToLowerInvariant();
     string titleKey = (windowTitle ?? "").Trim().ToLowerInvariant();
 
@@ -235,19 +235,19 @@ internal static class AudioProcessLister {
 
     if (!string.IsNullOrWhiteSpace(fileDescription)) {
       string d = fileDescription.Trim();
-      if (d.Length >= 2 && d.Length <= 48 && !d.Equals(lower, StringComparison.OrdinalIgnoreCase) && !d.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) {
+      if (d.Length >= 2 && d.Length <= 48 && !d.Equals(name, StringComparison.OrdinalIgnoreCase) && !d.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) {
         return d;
       }
     }
 
     // Example for the tail below: "obs-ws" gives "Obs Ws", "vlc" gives "VLC" and "notepad" gives
     // "Notepad".
-    if (lower.Length == 0) { return "Приложение"; }
-    if (lower.IndexOf('_') >= 0 || lower.IndexOf('-') >= 0) {
-      return PrettifyTechName(lower);
+    if (name.Length == 0) { return "Приложение"; }
+    if (name.IndexOf('_') >= 0 || name.IndexOf('-') >= 0) {
+      return PrettifyTechName(name);
     }
-    if (lower.Length <= 3) { return lower.ToUpperInvariant(); }
-    return char.ToUpperInvariant(lower[0]) + lower.Substring(1);
+    if (name.Length <= 3) { return name.ToUpperInvariant(); }
+    return char.ToUpperInvariant(name[0]) + name.Substring(1);
   }
 
   private static string PrettifyTechName(string raw) {
