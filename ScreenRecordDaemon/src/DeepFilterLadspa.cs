@@ -98,12 +98,12 @@ internal sealed class DeepFilterLadspa : IDisposable
 
     private GCHandle _pinIn;
     private GCHandle _pinOut;
-    private GCHandle _pinC0;
-    private GCHandle _pinC1;
-    private GCHandle _pinC2;
-    private GCHandle _pinC3;
-    private GCHandle _pinC4;
-    private GCHandle _pinC5;
+    private GCHandle _pinAtten;
+    private GCHandle _pinMinThresh;
+    private GCHandle _pinMaxErb;
+    private GCHandle _pinMaxDf;
+    private GCHandle _pinMinBuf;
+    private GCHandle _pinPfBeta;
 
     private int _pendingCount;
     private int _outPendingCount;
@@ -215,7 +215,7 @@ internal sealed class DeepFilterLadspa : IDisposable
 
             // The plugin is always instantiated at 48 kHz. Callers must resample to SampleRate
             // before processing.
-            _handle = _instantiate(descPtr, (uint)RequiredSampleRate);
+            _handle = _instantiate(descPtr, RequiredSampleRate);
             if (_handle == IntPtr.Zero)
             {
                 System.Console.Error.WriteLine("[denoise] DeepFilter instantiate failed");
@@ -235,23 +235,23 @@ internal sealed class DeepFilterLadspa : IDisposable
             // addresses passed to connect_port and reads or writes them on every run.
             _pinIn = GCHandle.Alloc(_inBuf, GCHandleType.Pinned);
             _pinOut = GCHandle.Alloc(_outBuf, GCHandleType.Pinned);
-            _pinC0 = GCHandle.Alloc(_ctrlAtten, GCHandleType.Pinned);
-            _pinC1 = GCHandle.Alloc(_ctrlMinThresh, GCHandleType.Pinned);
-            _pinC2 = GCHandle.Alloc(_ctrlMaxErb, GCHandleType.Pinned);
-            _pinC3 = GCHandle.Alloc(_ctrlMaxDf, GCHandleType.Pinned);
-            _pinC4 = GCHandle.Alloc(_ctrlMinBuf, GCHandleType.Pinned);
-            _pinC5 = GCHandle.Alloc(_ctrlPfBeta, GCHandleType.Pinned);
+            _pinAtten = GCHandle.Alloc(_ctrlAtten, GCHandleType.Pinned);
+            _pinMinThresh = GCHandle.Alloc(_ctrlMinThresh, GCHandleType.Pinned);
+            _pinMaxErb = GCHandle.Alloc(_ctrlMaxErb, GCHandleType.Pinned);
+            _pinMaxDf = GCHandle.Alloc(_ctrlMaxDf, GCHandleType.Pinned);
+            _pinMinBuf = GCHandle.Alloc(_ctrlMinBuf, GCHandleType.Pinned);
+            _pinPfBeta = GCHandle.Alloc(_ctrlPfBeta, GCHandleType.Pinned);
 
             // Ports 0 and 1 are audio in and out. Ports 2 to 7 are the six control values, in the
             // order the pins were allocated.
             _connectPort(_handle, 0, _pinIn.AddrOfPinnedObject());
             _connectPort(_handle, 1, _pinOut.AddrOfPinnedObject());
-            _connectPort(_handle, 2, _pinC0.AddrOfPinnedObject());
-            _connectPort(_handle, 3, _pinC1.AddrOfPinnedObject());
-            _connectPort(_handle, 4, _pinC2.AddrOfPinnedObject());
-            _connectPort(_handle, 5, _pinC3.AddrOfPinnedObject());
-            _connectPort(_handle, 6, _pinC4.AddrOfPinnedObject());
-            _connectPort(_handle, 7, _pinC5.AddrOfPinnedObject());
+            _connectPort(_handle, 2, _pinAtten.AddrOfPinnedObject());
+            _connectPort(_handle, 3, _pinMinThresh.AddrOfPinnedObject());
+            _connectPort(_handle, 4, _pinMaxErb.AddrOfPinnedObject());
+            _connectPort(_handle, 5, _pinMaxDf.AddrOfPinnedObject());
+            _connectPort(_handle, 6, _pinMinBuf.AddrOfPinnedObject());
+            _connectPort(_handle, 7, _pinPfBeta.AddrOfPinnedObject());
 
             if (_activate != null)
                 _activate(_handle);
@@ -375,7 +375,7 @@ internal sealed class DeepFilterLadspa : IDisposable
         while (written < Math.Min(count, outMax) && tail < 8)
         {
             Array.Clear(_inBuf, 0, FrameSamples * 4);
-            try { _run(_handle, (uint)(FrameSamples * 4)); }
+            try { _run(_handle, FrameSamples * 4); }
             catch { break; }
             int t = Math.Min(FrameSamples * 4, outMax - written);
             Array.Copy(_outBuf, 0, output, written, t);
@@ -424,7 +424,7 @@ internal sealed class DeepFilterLadspa : IDisposable
 
                 try
                 {
-                    _run(_handle, (uint)FrameSamples);
+                    _run(_handle, FrameSamples);
                 }
                 catch (Exception ex)
                 {
@@ -475,12 +475,12 @@ internal sealed class DeepFilterLadspa : IDisposable
 
         FreePin(ref _pinIn);
         FreePin(ref _pinOut);
-        FreePin(ref _pinC0);
-        FreePin(ref _pinC1);
-        FreePin(ref _pinC2);
-        FreePin(ref _pinC3);
-        FreePin(ref _pinC4);
-        FreePin(ref _pinC5);
+        FreePin(ref _pinAtten);
+        FreePin(ref _pinMinThresh);
+        FreePin(ref _pinMaxErb);
+        FreePin(ref _pinMaxDf);
+        FreePin(ref _pinMinBuf);
+        FreePin(ref _pinPfBeta);
     }
 
     private static void FreePin(ref GCHandle h)
