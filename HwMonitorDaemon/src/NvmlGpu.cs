@@ -261,8 +261,8 @@ sealed class NvmlGpu : IDisposable
             // NVML returns the temperature in the low bits of a 64-bit value; it is read whole
             // first, then as the low 32 bits in case the upper half holds other data. For example,
             // 0x0000000100000041 fails the first test and yields 65 from the low half.
-            if (v > 0 && v < 200) t = (double)v;
-            else if ((v & 0xffffffffL) > 0 && (v & 0xffffffffL) < 200) t = (double)(v & 0xffffffffL);
+            if (v > 0 && v < 200) t = v;
+            else if ((v & 0xffffffffL) > 0 && (v & 0xffffffffL) < 200) t = v & 0xffffffffL;
             else return;
             // Readings outside 1..125 °C are dropped, so a zero or an implausible value leaves the
             // output null rather than showing a false temperature.
