@@ -250,8 +250,8 @@ internal sealed class AmdAdlGpu : IDisposable
         try
         {
             var sys = Environment.GetFolderPath(Environment.SpecialFolder.System);
-            var p9 = System.IO.Path.Combine(sys, DllName);
-            if (System.IO.File.Exists(p9)) return p9;
+            var path = System.IO.Path.Combine(sys, DllName);
+            if (System.IO.File.Exists(path)) return path;
         }
         catch { }
         return null;
