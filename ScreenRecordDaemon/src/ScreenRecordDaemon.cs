@@ -716,7 +716,7 @@ internal static class ScreenRecordDaemon
             var items = new List<object>();
             foreach (var w in NativeWindowEnum.ListVisible(120))
             {
-                var ex = ExclusiveFullscreenProbe.Probe(w.Hwnd);
+                var probe = ExclusiveFullscreenProbe.Probe(w.Hwnd);
                 items.Add(new Dictionary<string, object>
                 {
                     { "title", w.Title },
@@ -729,10 +729,10 @@ internal static class ScreenRecordDaemon
                     { "pid", w.Pid },
                     { "exe", w.Exe ?? "" },
                     { "isGame", w.IsGame },
-                    { "likelyExclusive", ex.LikelyExclusive },
-                    { "monitorW", ex.MonitorW },
-                    { "monitorH", ex.MonitorH },
-                    { "exclusiveCoverage", Math.Round(ex.Coverage, 4) }
+                    { "likelyExclusive", probe.LikelyExclusive },
+                    { "monitorW", probe.MonitorW },
+                    { "monitorH", probe.MonitorH },
+                    { "exclusiveCoverage", Math.Round(probe.Coverage, 4) }
                 });
             }
             Emit(new Dictionary<string, object>
@@ -794,14 +794,14 @@ internal static class ScreenRecordDaemon
             }
             else if (!string.IsNullOrWhiteSpace(winTitle))
             {
-                NativeWindowEnum.WindowInfo w1;
-                if (!NativeWindowEnum.TryFind(winTitle, out w1))
+                NativeWindowEnum.WindowInfo byTitle;
+                if (!NativeWindowEnum.TryFind(winTitle, out byTitle))
                 {
                     EmitFrameFail(reqId, "window-not-found", "Окно не найдено или свёрнуто");
                     return;
                 }
-                x = w1.X; y = w1.Y; w = w1.Width; h = w1.Height;
-                resolvedTitle = w1.Title;
+                x = byTitle.X; y = byTitle.Y; w = byTitle.Width; h = byTitle.Height;
+                resolvedTitle = byTitle.Title;
             }
             else
             {
