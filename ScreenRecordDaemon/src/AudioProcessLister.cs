@@ -556,9 +556,9 @@ internal static class AudioProcessLister {
         try { p.Dispose(); } catch {}
       } catch { continue; }
 
-      string nmBase = exeL.EndsWith(".exe") ? exeL.Substring(0, exeL.Length - 4) : exeL;
+      string exeBase = exeL.EndsWith(".exe") ? exeL.Substring(0, exeL.Length - 4) : exeL;
       // A session matches by process name or exe file name, given with or without ".exe".
-      bool match = (nm == wantBase) || (nmBase == wantBase) || (exeL == wantLower) || (exeL == wantBase + ".exe");
+      bool match = (nm == wantBase) || (exeBase == wantBase) || (exeL == wantLower) || (exeL == wantBase + ".exe");
       if (!match) { continue; }
 
       float peak = 0f;

@@ -211,7 +211,6 @@ internal static class NativeScreenshot
     {
         // Looks up the JPEG encoder so the quality parameter can be applied; if no encoder is
         // found, the image is saved at the default quality.
-        Encoder q = Encoder.Quality;
         ImageCodecInfo jpeg = null;
         foreach (var enc in ImageCodecInfo.GetImageEncoders())
         {
@@ -228,7 +227,7 @@ internal static class NativeScreenshot
         }
         using (var ps = new EncoderParameters(1))
         {
-            ps.Param[0] = new EncoderParameter(q, (long)quality);
+            ps.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
             bmp.Save(path, jpeg, ps);
         }
     }

@@ -24,9 +24,9 @@ internal static class ProcessVuMeter {
   private static string SlotKey(string id, string exe) {
     string idc = (id ?? "").Trim();
     if (idc.Length > 0) return "id:" + idc;
-    string ex = (exe ?? "").Trim().ToLowerInvariant();
-    if (ex.EndsWith(".exe")) ex = ex.Substring(0, ex.Length - 4);
-    return "exe:" + ex;
+    string baseName = (exe ?? "").Trim().ToLowerInvariant();
+    if (baseName.EndsWith(".exe")) baseName = baseName.Substring(0, baseName.Length - 4);
+    return "exe:" + baseName;
   }
   public static void Touch(string id, string exe, int pidHint) {
     string key = SlotKey(id, exe);
