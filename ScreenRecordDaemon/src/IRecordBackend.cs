@@ -9,8 +9,7 @@ internal interface IRecordBackend : IDisposable
     void StopBuffer();
     void StartRecording(string path);
     /// <summary>
-    /// Returns a string, presumably a path to the finished file; the contract says nothing about
-    /// failure.
+    /// Returns the path of the finished file, or null when nothing was recorded.
     /// </summary>
     string StopRecording();
     string SaveReplay(string path);
